@@ -30,7 +30,7 @@ public class SenseComVersionInfo {
     }
     #endregion
 
-    public string ToJSONString(bool prettyPrint) {
+    public string ToJSONString(bool prettyPrint = false) {
         return JsonUtility.ToJson(this, prettyPrint);
     }
 
