@@ -23,6 +23,7 @@ public abstract class TestFolder : IDisposable
 
     public virtual void Dispose()
     {
+        Directory.SetCurrentDirectory(AppContext.BaseDirectory);
         Directory.Delete(temp, true);
     }
 }
