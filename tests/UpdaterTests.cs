@@ -43,7 +43,7 @@ public class UpdaterTests : OnlineTest
     [Fact]
     public void U1_TheLatestReleaseIsInstalledOnceSenseComQuit()
     {
-        using var senseCom = Process.Start("sleep", "2");
+        using var senseCom = Process.Start("sleep", "3");
         string output = RunUpdater($"--parentPID {senseCom.Id} --mode 0 --path \"{install}/SenseCom_Data/..\" --branch \"main\" --tag \"\"");
 
         Assert.Contains("Waiting for SenseCom to shut down", output);
