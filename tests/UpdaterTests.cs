@@ -74,12 +74,16 @@ public class UpdaterTests : OnlineTest
     }
 
     [Fact]
-    public void U3_AMissingOrUnknownBranchChangesNothing()
+    public void U3_AMissingUnknownOrNonLinuxBranchChangesNothing()
     {
         Assert.Contains("No \"branch\" argument given, which is required for update mode 1",
             RunUpdater($"--mode 1 --path \"{install}\"", "No \"branch\" argument given"));
         Assert.Contains("Something went wrong while downloading / extracting. Update not applied",
             RunUpdater($"--mode 1 --path \"{install}\" --branch gone", "Update not applied"));
+        Directory.CreateDirectory(Path.Combine(temp, "github", "heads", "windows", "Windows"));
+        File.WriteAllText(Path.Combine(temp, "github", "heads", "windows", "Windows", "SenseCom.exe"), "");
+        Assert.Contains("Something went wrong while downloading / extracting. Update not applied",
+            RunUpdater($"--mode 1 --path \"{install}\" --branch windows", "Update not applied"));
         Assert.Equal("installed", InstalledRelease);
     }
 

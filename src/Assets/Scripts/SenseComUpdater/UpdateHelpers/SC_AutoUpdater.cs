@@ -595,6 +595,11 @@ public class SC_AutoUpdater : MonoBehaviour
             latestOsFolder = Path.Combine(latestOsFolder, "Linux");
             latestOsFolder = Path.Combine(latestOsFolder, "SenseCom_Linux_Latest");
 
+            if (!Directory.Exists(latestOsFolder))
+            {
+                Log("No SenseCom release found in " + latestOsFolder);
+                yield break;
+            }
 
             Log("Overriding " + latestOsFolder + " onto " + senseComDir);
 
