@@ -446,7 +446,7 @@ public class SC_AutoUpdater : MonoBehaviour
             yield break;
         }
 
-        TouchUpVersionInfoIle(oldDirectory, releaseTag, operation, "main");
+        TouchUpVersionInfoFile(oldDirectory, releaseTag, operation, "main");
 
         // cleanup, and launch a new version
         yield return FinishUpdate(oldDirectory);
@@ -502,7 +502,7 @@ public class SC_AutoUpdater : MonoBehaviour
         }
 
         // try to set the target SenseComVersionInfo
-        TouchUpVersionInfoIle(oldDirectory, releaseTag, operation, "main");
+        TouchUpVersionInfoFile(oldDirectory, releaseTag, operation, "main");
         // cleanup, and launch a new version
         yield return FinishUpdate(oldDirectory);
     }
@@ -653,7 +653,7 @@ public class SC_AutoUpdater : MonoBehaviour
         Log("Updating SenseCom " + (localSenseComVersion.Length > 0 ? "version " + localSenseComVersion + " " : "") + " to latest " + updateFromBranch + " version");
         yield return null;
         string downloadUrl = "https://github.com/ExampleOrg/SenseCom/archive/refs/heads/" + updateFromBranch + ".zip";
-        // since this is a branch version, we aren't going authenticate ile versions at all. 
+        // since this is a branch version, we aren't going authenticate file versions at all. 
         yield return DownloadAndOverride(downloadUrl, updateFromBranch, oldDirectory);
 
         if (!fileDownloadSuccesful)
@@ -677,7 +677,7 @@ public class SC_AutoUpdater : MonoBehaviour
         yield return FinishUpdate(oldDirectory);
     }
 
-    static void TouchUpVersionInfoIle(string sensecomDirectory, string releaseTag, UpdateOperation operation, string branch)
+    static void TouchUpVersionInfoFile(string sensecomDirectory, string releaseTag, UpdateOperation operation, string branch)
     {
         if (operation == UpdateOperation.Default)
         {
