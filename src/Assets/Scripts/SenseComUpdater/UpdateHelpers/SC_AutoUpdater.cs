@@ -58,11 +58,11 @@ public class SC_AutoUpdater : MonoBehaviour
     public const string branchKey = "branch";
 
     // Startup Variables
-    string localSenseComVersion = ""; //string
-    string targetSenseComVersion = ""; //string
-    int sensecomLaunchID = -1; // int
-    string updateDirectory = ""; //string
-    string updateFromBranch = ""; //string
+    string localSenseComVersion = "";
+    string targetSenseComVersion = "";
+    int sensecomLaunchID = -1;
+    string updateDirectory = "";
+    string updateFromBranch = "";
 
     #endregion
 
@@ -380,7 +380,7 @@ public class SC_AutoUpdater : MonoBehaviour
                 WorkingDirectory = System.IO.Path.GetDirectoryName(exePath)
             };
 
-            Process process = Process.Start(startInfo);
+            Process.Start(startInfo);
 
             return true;
         } catch (Exception e)
@@ -427,7 +427,7 @@ public class SC_AutoUpdater : MonoBehaviour
 
         // Extract values
         string releaseTag = json.Value<string>("tag_name");
-        string downloadUrl = (json["zipball_url"])?.ToString();
+        string downloadUrl = json["zipball_url"]?.ToString();
 
         // The rest is the same as StartUpdate(string, string)
         if (string.IsNullOrEmpty(downloadUrl))
@@ -482,7 +482,7 @@ public class SC_AutoUpdater : MonoBehaviour
         JObject json = JObject.Parse(request.downloadHandler.text);
 
         // Extract values
-        string downloadUrl = (json["zipball_url"])?.ToString();
+        string downloadUrl = json["zipball_url"]?.ToString();
 
         // The rest is the same as StartUpdate(string, string)
         if (string.IsNullOrEmpty(downloadUrl))
@@ -546,8 +546,7 @@ public class SC_AutoUpdater : MonoBehaviour
                 }
                 else
                 {
-                    string text = string.Format("Downloaded: {0:F0} MB", (dl.downloadedBytes / (1024f * 1024f)));
-                    ProgressText = text;
+                    ProgressText = string.Format("Downloaded: {0:F0} MB", dl.downloadedBytes / (1024f * 1024f));
                 }
                 yield return null;
             }
@@ -603,7 +602,7 @@ public class SC_AutoUpdater : MonoBehaviour
 
             Log("Overriding " + latestOsFolder + " onto " + senseComDir);
 
-            // 3. Remove everything in the app folder except the /update/ folder, then copy stuff over except /update/.
+            // Remove everything in the app folder except the /update/ folder, then copy stuff over except /update/.
             CleanDirectory_KeepFolder(senseComDir, updateFolderName);
             CopyDirectory_SkipFolder(latestOsFolder, senseComDir, updateFolderName);
 
@@ -629,8 +628,7 @@ public class SC_AutoUpdater : MonoBehaviour
         InstructionsText = "Update complete! Re-launching SenseCom...";
         Log("Re-Launch SenseCom Executable (and quit myself in X seconds....");
 
-        string SenseComExePath = sensecomDir;
-        SenseComExePath = Path.Combine(sensecomDir, GetSenseComExeName());
+        string SenseComExePath = Path.Combine(sensecomDir, GetSenseComExeName());
         bool launchSucceeded = LaunchExecutable(SenseComExePath);
         if (!launchSucceeded)
         {
