@@ -39,7 +39,7 @@ public class SenseComTests : OnlineTest
     }
 
     [Fact]
-    public void J1_AnOlderVersionIsOfferedTheNewestOfficialRelease()
+    public void AnOlderVersionIsOfferedTheNewestOfficialRelease()
     {
         var screen = Open("v1.0");
         Assert.Equal("A new SenseCom update is available:\r\nSenseCom 1.1", screen.ReleaseText);
@@ -52,7 +52,7 @@ public class SenseComTests : OnlineTest
     }
 
     [Fact]
-    public void J1_BranchModeAndNoGitHubSayWhatWasFound()
+    public void BranchModeAndNoGitHubSayWhatWasFound()
     {
         SC_IniVars.SenseComSoftwareBranch = "dev";
         Assert.Equal("A new SenseCom update is available:\r\nv1.3-dev", Open("v1.1").ReleaseText);
@@ -65,7 +65,7 @@ public class SenseComTests : OnlineTest
     }
 
     [Fact]
-    public void J2_InstallLaunchesTheUpdaterAndQuits()
+    public void InstallLaunchesTheUpdaterAndQuits()
     {
         var screen = Open("v1.0");
         Assert.True(SGConnect.Initialized);
@@ -81,7 +81,7 @@ public class SenseComTests : OnlineTest
     }
 
     [Fact]
-    public void J2_AMissingUpdaterIsReported()
+    public void AMissingUpdaterIsReported()
     {
         string updater = Path.Combine(install, "update", "sensecom-update.x86_64");
         File.Delete(updater);
@@ -95,7 +95,7 @@ public class SenseComTests : OnlineTest
     }
 
     [Fact]
-    public void J3_ASpecificReleaseIsInstalledFromMain()
+    public void ASpecificReleaseIsInstalledFromMain()
     {
         SC_IniVars.SenseComSoftwareBranch = "dev";
         var screen = Open("v1.1");
@@ -110,7 +110,7 @@ public class SenseComTests : OnlineTest
     }
 
     [Fact]
-    public void J3_EscapeAndTheCloseButtonCloseTheMenu()
+    public void EscapeAndTheCloseButtonCloseTheMenu()
     {
         var screen = Open("v1.1");
         Player.Command("specificBtn");
@@ -125,7 +125,7 @@ public class SenseComTests : OnlineTest
     }
 
     [Fact]
-    public void J4_BackClosesTheMenuThenGoesToTheMainMenu()
+    public void BackClosesTheMenuThenGoesToTheMainMenu()
     {
         var screen = Open("v1.1");
         Player.Command("specificBtn");
@@ -138,7 +138,7 @@ public class SenseComTests : OnlineTest
     }
 
     [Fact]
-    public void J4_ABackButtonGoesToTheMainMenu()
+    public void ABackButtonGoesToTheMainMenu()
     {
         SceneManager.LoadScene("Settings");
         var back = new GameObject("SC_BackButton").AddComponent<SC_BackButton>();

@@ -41,7 +41,7 @@ public class UpdaterTests : OnlineTest
     }
 
     [Fact]
-    public void U1_TheLatestReleaseIsInstalledOnceSenseComQuit()
+    public void TheLatestReleaseIsInstalledOnceSenseComQuit()
     {
         using var senseCom = Process.Start("sleep", "3");
         string output = RunUpdater($"--parentPID {senseCom.Id} --mode 0 --path \"{install}/SenseCom_Data/..\" --branch \"main\" --tag \"\"");
@@ -52,14 +52,14 @@ public class UpdaterTests : OnlineTest
     }
 
     [Fact]
-    public void U2_ATaggedReleaseIsInstalled()
+    public void ATaggedReleaseIsInstalled()
     {
         RunUpdater($"--mode 0 --path \"{install}\" --branch \"main\" --tag \"v1.0\"");
         AssertInstalled("v1.0", "v1.0", "main");
     }
 
     [Fact]
-    public void U2_AnUnknownTagChangesNothing()
+    public void AnUnknownTagChangesNothing()
     {
         string output = RunUpdater($"--mode 0 --path \"{install}\" --tag v9.9", "Update could not be applied");
         Assert.Contains("Target release v9.9 does not exist on Github! Update could not be applied", output);
@@ -67,14 +67,14 @@ public class UpdaterTests : OnlineTest
     }
 
     [Fact]
-    public void U3_ABranchIsInstalled()
+    public void ABranchIsInstalled()
     {
         RunUpdater($"--mode 1 --path \"{install}\" --branch dev");
         AssertInstalled("dev", "v1.3-dev", "dev");
     }
 
     [Fact]
-    public void U3_AMissingUnknownOrNonLinuxBranchChangesNothing()
+    public void AMissingUnknownOrNonLinuxBranchChangesNothing()
     {
         Assert.Contains("No \"branch\" argument given, which is required for update mode 1",
             RunUpdater($"--mode 1 --path \"{install}\"", "No \"branch\" argument given"));
@@ -99,7 +99,7 @@ public class UpdaterTests : OnlineTest
     }
 
     [Fact]
-    public void U4_OutsideSenseComItPointsToGitHub()
+    public void OutsideSenseComItPointsToGitHub()
     {
         var updater = OpenStandalone(temp);
         Assert.StartsWith("This Updater is not meant to be run standalone like this.", updater.InstructionsText);
@@ -113,7 +113,7 @@ public class UpdaterTests : OnlineTest
     }
 
     [Fact]
-    public void U4_InsideSenseComEachFixAsksFirst()
+    public void InsideSenseComEachFixAsksFirst()
     {
         FileIO.SaveTxtFile(FileIO.GetSenseGloveCacheDirectory(), "PairedDevices.txt", new[] { "AA:BB:CC:DD:EE:01", "AA:BB:CC:DD:EE:02" }, false);
         var updater = OpenStandalone(Path.Combine(install, "update"));
